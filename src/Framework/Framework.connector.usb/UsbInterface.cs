@@ -1,0 +1,11 @@
+namespace DeviceClasses
+{
+    public interface IUsbInterface
+    {
+        string Product { get; }
+
+        string Manufacturer { get; }
+
+        string SerialNumber { get; }
+    }
+}
