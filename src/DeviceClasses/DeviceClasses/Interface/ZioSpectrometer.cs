@@ -31,7 +31,7 @@ namespace DeviceClasses
         {
             List<ZioLinkSpectrometer> spectrometers = [];
 
-            string[] devicePaths = WinUsbInterface.FindInterfaces();
+            string[] devicePaths = WinUsbInterface.FindInterfaces(DeviceInterfaceGuid);
 
             try
             {
