@@ -174,8 +174,8 @@ static void copy_slot(device *d, int from, int to)
 static int spectra_ready(device *d, double t)
 {
     double period = value(d, EXPOSURE) * 1e-6 * value(d, AVERAGING);
-    int done = (int)((t - d->start) / period);
-    return done < d->requested ? done : d->requested;
+    double done = (t - d->start) / period;
+    return done < d->requested ? (int)done : d->requested;
 }
 
 static uint32_t get32(const uint8_t *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }

@@ -76,7 +76,7 @@ namespace ZiolinkSpectrTest.Tests
         [Fact]
         public void FindDevices_LeavesOutDeviceHeldOpen()
         {
-            WithDevice("ZL1001", s => Assert.Equal(["ZL1003"], FindDevices().Select(s => s.SerialNumber)));
+            WithDevice("ZL1001", s => Assert.Equal(["ZL1003"], FindDevices().Select(d => d.SerialNumber)));
         }
 
         [Fact]
@@ -141,16 +141,16 @@ namespace ZiolinkSpectrTest.Tests
         {
             WithDevice("ZL1001", s =>
             {
-                s.ExposureTime = 0.01f;
+                s.ExposureTime = 0.05f;
                 s.Averaging = 2;
                 s.StartExposure(2);
                 Assert.Equal(SpectrStatus.TakingSpectrum, s.GetStatus(out _));
-                Thread.Sleep(100);
+                Thread.Sleep(400);
                 Assert.Equal(SpectrStatus.Idle, s.GetStatus(out int available));
                 Assert.Equal(2, available);
 
                 SpectrumData spd = s.GetSpectrumData();
-                Assert.Equal((0.01f, 2, 2048, "Spectrum", "counts", ""), (spd.ExposureTime, spd.Averaging, spd.PixelCount, spd.Name, spd.IntensityUnit, spd.Sample));
+                Assert.Equal((0.05f, 2, 2048, "Spectrum", "counts", ""), (spd.ExposureTime, spd.Averaging, spd.PixelCount, spd.Name, spd.IntensityUnit, spd.Sample));
                 Assert.Equal(spd.Values.Max() / 65535, spd.LoadLevel, 1e-6);
                 Assert.InRange(spd.TimeStamp, DateTime.Now.AddSeconds(-2), DateTime.Now);
                 Assert.Equal(2048, s.GetSpectrum().Length);
