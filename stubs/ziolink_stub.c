@@ -90,6 +90,12 @@ static double now(void)
 
 static int value(device *d, int id) { return d->settings[id].value; }
 
+/* seconds per spectrum */
+static double period(device *d) { return value(d, EXPOSURE) * 1e-6 * value(d, AVERAGING); }
+
+/* device time in 0.1 ms at time t of now() */
+static double device_clock(device *d, double t) { return d->clock + (t - d->clock_set) * 1e4; }
+
 /* sensor warming up after power-on */
 static float temperature(device *d) { return 25.0f + 5.0f * (float)(1 - exp((d->boot - now()) / 600)); }
 
@@ -153,7 +159,7 @@ static int make_spectrum(device *d, int kind, double clock, uint8_t *out)
 static int take_calibration(device *d, int kind, int slot)
 {
     uint8_t *spectrum = malloc(SPECTRUM);
-    int error = make_spectrum(d, kind, d->clock + (now() - d->clock_set) * 1e4, spectrum);
+    int error = make_spectrum(d, kind, device_clock(d, now()), spectrum);
     if (error) {
         free(spectrum);
         return error;
@@ -173,8 +179,7 @@ static void copy_slot(device *d, int from, int to)
 
 static int spectra_ready(device *d, double t)
 {
-    double period = value(d, EXPOSURE) * 1e-6 * value(d, AVERAGING);
-    double done = (t - d->start) / period;
+    double done = (t - d->start) / period(d);
     return done < d->requested ? (int)done : d->requested;
 }
 
@@ -240,8 +245,8 @@ static void command(device *d, const uint8_t *message, int length)
     case 0x4000:
         if (spectra_ready(d, t) <= d->taken) code = 0x0400;
         else {
-            double done = d->start + ++d->taken * value(d, EXPOSURE) * 1e-6 * value(d, AVERAGING);
-            if (!(code = make_spectrum(d, 2, d->clock + (done - d->clock_set) * 1e4, data))) n = SPECTRUM;
+            double done = d->start + ++d->taken * period(d);
+            if (!(code = make_spectrum(d, 2, device_clock(d, done), data))) n = SPECTRUM;
         }
         break;
     case 0x4003: memcpy(data, d->user_data, n = d->user_data_length); break;
