@@ -156,25 +156,20 @@ static int make_spectrum(device *d, int kind, double clock, uint8_t *out)
     return 0;
 }
 
-static int take_calibration(device *d, int kind, int slot)
+/* stores a copy of length bytes of data in a calibration slot; length 0 empties it */
+static void set_slot(device *d, int slot, const void *data, int length)
 {
-    uint8_t *spectrum = malloc(SPECTRUM);
-    int error = make_spectrum(d, kind, device_clock(d, now()), spectrum);
-    if (error) {
-        free(spectrum);
-        return error;
-    }
     free(d->slots[slot]);
-    d->slots[slot] = spectrum;
-    d->slot_length[slot] = SPECTRUM;
-    return 0;
+    d->slots[slot] = length > 0 ? memcpy(malloc(length), data, length) : NULL;
+    d->slot_length[slot] = length;
 }
 
-static void copy_slot(device *d, int from, int to)
+static int take_calibration(device *d, int kind, int slot)
 {
-    free(d->slots[to]);
-    d->slots[to] = d->slots[from] ? memcpy(malloc(d->slot_length[from]), d->slots[from], d->slot_length[from]) : NULL;
-    d->slot_length[to] = d->slot_length[from];
+    uint8_t spectrum[SPECTRUM];
+    int error = make_spectrum(d, kind, device_clock(d, now()), spectrum);
+    if (!error) set_slot(d, slot, spectrum, SPECTRUM);
+    return error;
 }
 
 static int spectra_ready(device *d, double t)
@@ -207,11 +202,7 @@ static void command(device *d, const uint8_t *message, int length)
     } else if (slot >= 0x100 && slot < 0x100 + SLOTS - 3 * old) {
         slot -= 0x100; /* calibration spectrum written as sent; factory slots need a passcode, and none is accepted */
         if (slot < dark_slot(d)) code = 0x0600;
-        else {
-            free(d->slots[slot]);
-            d->slots[slot] = length > 4 ? memcpy(malloc(length - 4), message + 4, length - 4) : NULL;
-            d->slot_length[slot] = length - 4;
-        }
+        else set_slot(d, slot, message + 4, length - 4);
     } else switch (cmd) {
     case 0x0000: case 0x0001: case 0x0005: case 0x00FF: /* reset, standby, cancel, bootloader: exposure stopped */
         d->requested = d->taken = 0;
@@ -219,8 +210,8 @@ static void command(device *d, const uint8_t *message, int length)
     case 0x0004: d->requested = parameter; d->taken = 0; d->start = t; break;
     case 0x0006: code = take_calibration(d, 0, dark_slot(d)); break;
     case 0x0007: code = take_calibration(d, 1, dark_slot(d) + 2); break;
-    case 0x0008: copy_slot(d, dark_slot(d) - 2, dark_slot(d)); break;
-    case 0x0009: copy_slot(d, dark_slot(d) - 1, dark_slot(d) + 1); break;
+    case 0x0008: set_slot(d, dark_slot(d), d->slots[dark_slot(d) - 2], d->slot_length[dark_slot(d) - 2]); break;
+    case 0x0009: set_slot(d, dark_slot(d) + 1, d->slots[dark_slot(d) - 1], d->slot_length[dark_slot(d) - 1]); break;
     case 0x2000: {
         char id_string[32];
         snprintf(id_string, sizeof id_string, "VID_354F&PID_%04X", d->pid);
