@@ -222,7 +222,7 @@ namespace DeviceClasses
         private string manufacturer = "";
         private string serialNumber = "";
 
-        #region contructor
+        #region constructor
 
         /// <summary>
         /// ZioLinkSpectrometer object for a USB-connected device
@@ -908,7 +908,7 @@ namespace DeviceClasses
             SendReceiveMessage(cmdmsg, replyBuffer);
         }
 
-        // IZioProtocol.ReadString
+        // IZioLinkProtocol.ReadString
         public string ReadString(int cmd)
         {
             SendReceiveMessage(new byte[] { (byte)cmd, (byte)(cmd >> 8), 0, 0 }, replyBuffer);
@@ -918,7 +918,7 @@ namespace DeviceClasses
             return Encoding.ASCII.GetString(replyBuffer, 4, endind - 4);
         }
 
-        // IZioProtocol.ReadInt
+        // IZioLinkProtocol.ReadInt
         public int ReadInt(int cmd)
         {
             SendReceiveMessage(new byte[] { (byte)cmd, (byte)(cmd >> 8), 0, 0 }, replyBuffer);
@@ -979,7 +979,7 @@ namespace DeviceClasses
             array[byteOffset] = (byte)(integer >> 24);
         }
 
-        // IZioProtocol.SendReceiveMessage
+        // IZioLinkProtocol.SendReceiveMessage
         public virtual int SendReceiveMessage(byte[] sendMessage, byte[] replyBuffer)
         {
             if (port == null || !port.IsOpen)
