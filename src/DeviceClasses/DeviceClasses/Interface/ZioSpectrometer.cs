@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -483,7 +481,7 @@ namespace DeviceClasses
             }
         }
 
-        private System.DateTime nextTimeUpdate = System.DateTime.MinValue;
+        private DateTime nextTimeUpdate = DateTime.MinValue;
 
         private void UpdateTimeInDevice()
         {
@@ -549,7 +547,7 @@ namespace DeviceClasses
                 throw new Exception("Only " + length.ToString() + " bytes in received spectrum.");
 
             GCHandle gch = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            SpectrumHeader sh = (SpectrumHeader)Marshal.PtrToStructure(gch.AddrOfPinnedObject() + 4, typeof(SpectrumHeader));
+            SpectrumHeader sh = Marshal.PtrToStructure<SpectrumHeader>(gch.AddrOfPinnedObject() + 4);
             gch.Free();
 
             if (sh.PixelCount != pixelCount)
