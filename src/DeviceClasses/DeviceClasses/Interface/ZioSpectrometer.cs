@@ -1021,7 +1021,7 @@ namespace DeviceClasses
                 }
             }
 
-            if (sendMessage[0] == 0x02 || sendMessage[0] == 0xFF)
+            if (sendMessage[0] == 0x02 || sendMessage[0] == (byte)Cmd2.EnterBootloader)
             {
                 if (sendMessage[1] == 0 && sendMessage[2] == 0 && sendMessage[3] == 0)
                     port.Close();
